@@ -289,7 +289,7 @@ namespace CapNhatPC
 
             // 2. Trình cập nhật tự thay mình để lại bản cũ ".cu-xoa"; xóa
             //    khi được, còn bị khóa thì để lần chạy sau.
-            string self = Path.Combine(Goc, "evnoTia.exe");
+            string self = Path.Combine(Goc, "garvilioUpdate.exe");
             // Deletion is attempted only when the updater executable exists at the install root. A
             // locked old copy is left for a later run.
             if (File.Exists(self))
@@ -694,7 +694,7 @@ namespace CapNhatPC
             // the root ends with a separator.
             string g = Path.GetFullPath(goc).TrimEnd('\\') + "\\";
             return Directory.GetFiles(goc, "*", SearchOption.AllDirectories)
-                            .Select(f => f.Substring(g.Length)).ToList();
+                            .Select(f => f.Substring(g.Length).Replace('/', '\\')).ToList();
         }
 
         /// <summary>
@@ -752,7 +752,7 @@ namespace CapNhatPC
                 : Enumerable.Empty<string>();
             var tapMoi = new HashSet<string>(lstMoi, StringComparer.OrdinalIgnoreCase);
             var keHoach = new List<string>();
-            string selfCu = Path.GetFullPath(Process.GetCurrentProcess().MainModule.FileName);
+            string selfCu = Path.GetFullPath(Application.ExecutablePath);
             Directory.CreateDirectory(Path.Combine(ThuMucSaoLuu, "tep"));
             // The previous list is backed up so that PhucHoi can restore it along with the files.
             if (File.Exists(TepDanhSach)) ChepTep(TepDanhSach, Path.Combine(ThuMucSaoLuu, "danh-sach.txt"));
