@@ -2,7 +2,7 @@
 """Stand-in publisher for the update server (not part of the product): makes one version.
 
 From FOLDER shaped like an install (garvilio.exe, Game/garvilio.exe, Game/phien-ban.txt = the
-version, ...) it writes SERVER/garvilio-PC-<ver>.zip and, at the path of LINK inside SERVER, the
+version, ...) it writes garvilio-PC-<ver>.zip beside LINK's path inside SERVER and, at that path, the
 metadata that the updater reads from LINK (the text of may-chu-cap-nhat.txt):
 {"pc":{"version","url","sha256","size"},"min":{"pc"},"ghiChu"}.
 Game/garvilio.exe is left out of the zip: Mono's extraction drops the exec bit that the stand-in
@@ -16,7 +16,11 @@ goc, may_chu, link = sys.argv[1:4]
 with open(os.path.join(goc, "Game", "phien-ban.txt"), encoding="utf-8") as f:
     ver = f.read().strip()
 ten = "garvilio-PC-" + ver + ".zip"
-goi = os.path.join(may_chu, ten)
+u = urlsplit(link)
+duong_tin = u.path.lstrip("/")
+thu_muc_tin = os.path.dirname(duong_tin)
+os.makedirs(os.path.join(may_chu, thu_muc_tin), exist_ok=True)
+goi = os.path.join(may_chu, thu_muc_tin, ten)
 with zipfile.ZipFile(goi, "w", zipfile.ZIP_DEFLATED) as z:
     for thu_muc, _, tep in os.walk(goc):
         for t in sorted(tep):
@@ -26,13 +30,10 @@ with zipfile.ZipFile(goi, "w", zipfile.ZIP_DEFLATED) as z:
                 z.write(duong, ten_goi)
 with open(goi, "rb") as f:
     sha = hashlib.sha256(f.read()).hexdigest()
-u = urlsplit(link)
-duong_tin = u.path.lstrip("/")
-thong_tin = {"pc": {"version": ver, "url": "%s://%s/%s" % (u.scheme, u.netloc, os.path.join(os.path.dirname(duong_tin), ten)),
+thong_tin = {"pc": {"version": ver, "url": "%s://%s/%s" % (u.scheme, u.netloc, "/".join(filter(None, [thu_muc_tin, ten]))),
                     "sha256": sha, "size": os.path.getsize(goi)}}
 if len(sys.argv) > 4 and sys.argv[4]: thong_tin["min"] = {"pc": sys.argv[4]}
 if len(sys.argv) > 5: thong_tin["ghiChu"] = sys.argv[5]
-os.makedirs(os.path.dirname(os.path.join(may_chu, duong_tin)) or may_chu, exist_ok=True)
 with open(os.path.join(may_chu, duong_tin), "w", encoding="utf-8") as f:
     json.dump(thong_tin, f, ensure_ascii=False)
 print(goi)
