@@ -33,7 +33,8 @@ sealed class BoCai
         File.WriteAllText(P(rel), noiDung);
     }
 
-    // Đăng bản "ban" lên máy chủ: gói có garvilio.exe, Game/phien-ban.txt và các cặp (đường, nội dung).
+    // Đăng bản "ban" lên máy chủ: gói có garvilio.exe, Game/phien-ban.txt và các cặp (đường, nội dung;
+    // null là bản build của garvilioUpdate.exe).
     public string DangBan(string ban, params string[] tep)
     {
         string thu = Path.Combine(Path.GetTempPath(), "ban-" + Guid.NewGuid().ToString("N"));
