@@ -111,7 +111,7 @@ public class CapNhatTests
     public async Task GoiHong_BaoLyDoVaChoVaoBanCu(string ca, string lyDo)
     {
         var bo = new BoCai();
-        string zip = bo.DangBan(ca == "ban" ? "1.2" : "1.1");
+        bo.DangBan(ca == "ban" ? "1.2" : "1.1");
         string tt = File.ReadAllText(bo.TepThongTin);
         File.WriteAllText(bo.TepThongTin, ca == "sha" ? Sua(tt, "sha256", new string('0', 64))
                                         : ca == "ban" ? Sua(tt, "version", "1.1")
