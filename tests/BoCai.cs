@@ -12,8 +12,8 @@ sealed class BoCai
 {
     public static readonly string DuAn = Environment.GetEnvironmentVariable("GOC_DU_AN");
     static readonly string MayChu = Environment.GetEnvironmentVariable("MAY_CHU_THU_MUC");
-    public static readonly string BanDung = Path.Combine(DuAn, "001_CapNhatPC", "bin", "Release", "net48", "garvilioUpdate.exe");
-    public static readonly string KhoiDong = Path.Combine(DuAn, "002_part", "bin", "Release", "net48", "garvilio.exe");
+    public static readonly string BanDung = Path.Combine(DuAn, "CapNhatPC", "bin", "Release", "net48", "garvilioUpdate.exe");
+    public static readonly string KhoiDong = Path.Combine(DuAn, "KhoiDong", "bin", "Release", "net48", "garvilio.exe");
     public readonly string Goc = Path.Combine(Path.GetTempPath(), "bo-cai-" + Guid.NewGuid().ToString("N"));
     public readonly string Link;
 
