@@ -260,7 +260,7 @@ namespace CapNhatPC
             // The TLS 1.2 and 1.3 flags are OR-ed into the process-wide setting, so protocols that
             // are already enabled stay enabled.
             ServicePointManager.SecurityProtocol |=
-                (SecurityProtocolType)(3072 /*TLS12*/ + 12288 /*TLS13*/);
+                SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             // With redirects off, a 3xx answer is returned as-is and fails the status checks, so
             // requests cannot leave the origin that LinkDuocTin approved. Without decompression,
             // the bytes counted and hashed are the raw package bytes.
