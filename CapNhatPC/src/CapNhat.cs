@@ -496,7 +496,7 @@ namespace CapNhatPC
                                                     FileAccess.Write, FileShare.None, 65536))
                     {
                         var dem = new byte[65536];
-                        long da2 = da;
+                        long daTai = da;
                         var sw = Stopwatch.StartNew();
                         while (true)
                         {
@@ -516,18 +516,18 @@ namespace CapNhatPC
                             int c = await doc.ConfigureAwait(false);
                             // A read that returns zero bytes means the stream has ended.
                             if (c <= 0) break;
-                            da2 += c;
+                            daTai += c;
                             // Checked before writing, so bytes beyond the declared size never
                             // reach the .part file.
-                            if (da2 > pc.Size) throw new LoiCapNhat("Tệp tải về to hơn khai báo. Bấm Thử lại.");
+                            if (daTai > pc.Size) throw new LoiCapNhat("Tệp tải về to hơn khai báo. Bấm Thử lại.");
                             await ghi.WriteAsync(dem, 0, c, ct).ConfigureAwait(false);
                             if (sw.ElapsedMilliseconds > 100)
-                            { sw.Restart(); if (TienDo != null) TienDo(da2, pc.Size); }
+                            { sw.Restart(); if (TienDo != null) TienDo(daTai, pc.Size); }
                         }
-                        if (TienDo != null) TienDo(da2, pc.Size);
+                        if (TienDo != null) TienDo(daTai, pc.Size);
                         // A short body fails here, but the .part file is kept, so the next run
                         // resumes from where this one stopped.
-                        if (da2 != pc.Size) throw new LoiCapNhat("Tải chưa hết tệp. Bấm Thử lại.");
+                        if (daTai != pc.Size) throw new LoiCapNhat("Tải chưa hết tệp. Bấm Thử lại.");
                     }
                 }
             }
@@ -582,7 +582,7 @@ namespace CapNhatPC
             string goc = Path.GetFullPath(dich);
             // Zip có thể mang entry lệch thư mục; so sánh kèm dấu phân cách
             // để thư mục phải khớp chính xác, không chỉ là tiền tố chuỗi.
-            string goc2 = goc + Path.DirectorySeparatorChar;
+            string tienToGoc = goc + Path.DirectorySeparatorChar;
             using (var za = ZipFile.OpenRead(zip))
             {
                 foreach (var en in za.Entries)
@@ -595,9 +595,9 @@ namespace CapNhatPC
                         throw new LoiCapNhat("Tệp cập nhật có đường lạ, không cài.");
                     // A name such as "..\x" fails DuongDanTepHopLe already. This resolved-path
                     // check catches anything else that lands outside. The trailing separator in
-                    // goc2 stops a sibling folder like "giai-nen2" from passing as a prefix match.
+                    // tienToGoc stops a sibling folder like "giai-nen2" from passing as a prefix match.
                     string dg = Path.GetFullPath(Path.Combine(dich, rel));
-                    if (!dg.StartsWith(goc2, StringComparison.OrdinalIgnoreCase))
+                    if (!dg.StartsWith(tienToGoc, StringComparison.OrdinalIgnoreCase))
                         throw new LoiCapNhat("Tệp cập nhật có đường lạ, không cài.");
                     if (en.FullName.EndsWith("/") || en.FullName.EndsWith("\\"))
                         Directory.CreateDirectory(dg);
@@ -610,9 +610,9 @@ namespace CapNhatPC
             // and no loose files, that folder becomes the package root, for example giai-nen\pkg.
             if (!File.Exists(Path.Combine(goiNoi, TenGame)))
             {
-                var conCac = Directory.GetDirectories(goiNoi);
-                if (conCac.Length == 1 && Directory.GetFiles(goiNoi).Length == 0)
-                    goiNoi = conCac[0];
+                var thuMucCon = Directory.GetDirectories(goiNoi);
+                if (thuMucCon.Length == 1 && Directory.GetFiles(goiNoi).Length == 0)
+                    goiNoi = thuMucCon[0];
             }
             if (!File.Exists(Path.Combine(goiNoi, TenGame)))
                 throw new LoiCapNhat("Tệp cập nhật thiếu garvilio.exe.");
@@ -795,10 +795,10 @@ namespace CapNhatPC
         void PhucHoi()
         {
             // Kiểm toàn bộ kế hoạch trước khi thay bất kỳ tệp nào.
-            string[] input = File.ReadAllLines(TepGiaoDich);
+            string[] keHoach = File.ReadAllLines(TepGiaoDich);
             // Every line is checked before any file changes. "+Game\a.dat" is valid; a line like
             // "*x", "+..\x" or one naming a protected player file rejects the whole plan.
-            if (input.Any(d =>
+            if (keHoach.Any(d =>
             {
                 if (d.Length < 2 || (d[0] != '+' && d[0] != '-') ||
                     !DuongDanTepHopLe(d.Substring(1)) ||
@@ -810,11 +810,11 @@ namespace CapNhatPC
             string tepCu = Path.Combine(ThuMucSaoLuu, "tep");
             // Each "+" line needs its backup copy, so a rollback never stops midway for lack of a
             // source.
-            if (!Directory.Exists(tepCu) || input.Any(d =>
+            if (!Directory.Exists(tepCu) || keHoach.Any(d =>
                     d[0] == '+' && !File.Exists(Path.Combine(tepCu, d.Substring(1)))))
                 throw new LoiCapNhat("Thiếu bản sao lưu để khôi phục.");
 
-            foreach (string d in input)
+            foreach (string d in keHoach)
             {
                 string rel = d.Substring(1), dich = Path.Combine(Goc, rel);
                 // "-" files did not exist before the swap, so rolling back deletes them.
@@ -861,7 +861,7 @@ namespace CapNhatPC
             ps.Arguments = dau ?? "";
             ps.UseShellExecute = false;   // CreateProcess trực tiếp, không qua shell
             // Only the process handle is released here; the started game keeps running.
-            using (var pso = Process.Start(ps)) { if (pso == null) return false; }
+            using (var p = Process.Start(ps)) { if (p == null) return false; }
             Ghi("mo game " + BanDangCo);
             return true;
         }

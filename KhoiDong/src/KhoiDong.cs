@@ -20,9 +20,9 @@ internal static class KhoiDong
             var capNhat = Path.Combine(thuMuc, "garvilioUpdate.exe");
             var mayChu = Path.Combine(thuMuc, "may-chu-cap-nhat.txt");
             var doiSo = DoiSoGoc();
-            var thucMucThayTep = Path.Combine(thuMuc, "cap-nhat");
-            var boCaiDuPhong = Path.Combine(thucMucThayTep, "khoi-phuc.exe");
-            var uuTienTuThayTep = File.Exists(Path.Combine(thucMucThayTep, "thay-tep.txt"));
+            var thuMucCapNhat = Path.Combine(thuMuc, "cap-nhat");
+            var boCaiDuPhong = Path.Combine(thuMucCapNhat, "khoi-phuc.exe");
+            var uuTienTuThayTep = File.Exists(Path.Combine(thuMucCapNhat, "thay-tep.txt"));
             // The recovery installer is used when the marker exists or garvilioUpdate.exe is
             // absent.
             if (File.Exists(boCaiDuPhong) && (uuTienTuThayTep || !File.Exists(capNhat))) {
@@ -37,14 +37,14 @@ internal static class KhoiDong
             var dungTruocCapNhat = uuTienTuThayTep || (File.Exists(capNhat) && File.Exists(mayChu) &&
                 !String.IsNullOrWhiteSpace(File.ReadAllText(mayChu)));
             var trinh = dungTruocCapNhat ? capNhat : game;
-            var play = new ProcessStartInfo {
+            var ps = new ProcessStartInfo {
                 FileName = trinh,
                 WorkingDirectory = dungTruocCapNhat ? thuMuc : Path.GetDirectoryName(game),
                 UseShellExecute = false
             };
-            if (dungTruocCapNhat) play.EnvironmentVariables["SAO7_LAUNCH_ARGS"] = doiSo;
-            else play.Arguments = doiSo;
-            using (var p = Process.Start(play)) {
+            if (dungTruocCapNhat) ps.EnvironmentVariables["SAO7_LAUNCH_ARGS"] = doiSo;
+            else ps.Arguments = doiSo;
+            using (var p = Process.Start(ps)) {
                 if (p == null) throw new IOException("Không mở được tiến trình.");
             }
             return 0;
